@@ -1,0 +1,10 @@
+namespace GarbeTra.Core;
+
+public enum TunnelState
+{
+    Stopped,
+    Starting,
+    Running,
+    Stopping,
+    Error
+}

@@ -1,0 +1,8 @@
+namespace GarbeTraWpf.Controls;
+
+public enum SphereState
+{
+    Disconnected,
+    Connecting,
+    Connected
+}
