@@ -23,7 +23,7 @@ public sealed class RemoteSettingsStore
             try
             {
                 if (!File.Exists(_path)) return null;
-                var st = JsonSerializer.Deserialize<State>(File.ReadAllText(_path));
+                var st = JsonSerializer.Deserialize<State>(File.ReadAllText(_path), new JsonSerializerOptions(JsonSerializerDefaults.Web));
                 return st is null ? null : new RemoteSettings(st.AlertCheckIntervalSeconds);
             }
             catch

@@ -11,9 +11,12 @@ public sealed class TokenStore
     private readonly string _path;
     private readonly object _gate = new();
 
+    /// <summary>Folder that holds the program's state.</summary>
+    public static string StateDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Gartatra", "Alpha");
+
     public TokenStore()
     {
-        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Gartatra", "Alpha");
+        var dir = StateDirectory;
         Directory.CreateDirectory(dir);
         _path = Path.Combine(dir, "state.json");
     }

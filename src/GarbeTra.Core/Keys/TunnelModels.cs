@@ -8,3 +8,5 @@ public enum TunnelState
     Stopping,
     Error
 }
+
+public sealed record TunnelStatus(TunnelState State, string? Progress, string? LastError, long ConnectedSinceUtcSeconds);

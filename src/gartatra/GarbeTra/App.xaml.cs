@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using GarbeTra.Infrastructure;
 using GarbeTraWpf.WpfServices;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using GarbeTra.Services.Tunnel;
 
 namespace GarbeTra;
@@ -134,6 +134,7 @@ public partial class App : System.Windows.Application
 
         _tray.ContextMenu = menu;
         _tray.TrayMouseDoubleClick += (_, _) => ShowWindow();
+        _tray.ForceCreate(false);
     }
 
     internal void ShowWindow()

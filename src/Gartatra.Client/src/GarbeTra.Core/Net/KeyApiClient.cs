@@ -18,7 +18,7 @@ public sealed class KeyApiClient : BaseApiClient
         public string Device { get; init; } = "";
     }
 
-    public async Task ActivateKeyAsync(string decryptedToken, CancellationToken ct)
+    public async Task ActivateKeyAsync(string decryptedToken, CancellationToken ct = default)
     {
         var req = CreateJsonRequest(HttpMethod.Put, "keys/activate", new ActivateKeyRequest
         {
@@ -41,7 +41,7 @@ public sealed class KeyApiClient : BaseApiClient
         }
     }
 
-    public async Task<KeyInfo?> FetchKeyInfoAsync(string decryptedToken, CancellationToken ct)
+    public async Task<KeyInfo?> FetchKeyInfoAsync(string decryptedToken, CancellationToken ct = default)
     {
         var req = CreateJsonRequest(HttpMethod.Get, "info/v2");
         AddKeyAuthorization(req, decryptedToken);
@@ -93,7 +93,7 @@ public sealed class KeyApiClient : BaseApiClient
         }
     }
 
-    public async Task<string> FetchProfileAuthLinkAsync(string decryptedToken, CancellationToken ct)
+    public async Task<string> FetchProfileAuthLinkAsync(string decryptedToken, CancellationToken ct = default)
     {
         var req = CreateJsonRequest(HttpMethod.Get, "profile-link");
         AddKeyAuthorization(req, decryptedToken);
@@ -113,7 +113,7 @@ public sealed class KeyApiClient : BaseApiClient
         return link;
     }
 
-    public async Task DeactivateAsync(string decryptedToken, CancellationToken ct)
+    public async Task DeactivateAsync(string decryptedToken, CancellationToken ct = default)
     {
         var req = new HttpRequestMessage(HttpMethod.Put, "keys/deactivate")
         {
