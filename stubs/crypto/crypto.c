@@ -41,7 +41,7 @@ static char *b64_encode(const unsigned char *p, size_t n)
     return out;
 }
 
-/* Returns the decoded bytes (caller frees) or NULL when the text is not canonical base64. */
+/* Returns the decoded bytes (caller frees) or NULL when the text is not base64. */
 static unsigned char *b64_decode(const char *s, size_t *n)
 {
     size_t len = strlen(s);
@@ -53,7 +53,7 @@ static unsigned char *b64_decode(const char *s, size_t *n)
         uint32_t v = 0;
         int pad = 0;
         for (int j = 0; j < 4; j++) {
-            const char *c = s[i + j] ? strchr(B64, s[i + j]) : NULL;
+            const char *c = strchr(B64, s[i + j]);
             if (s[i + j] == '=' && i + 4 == len && j >= 2 && (j == 3 || s[i + 3] == '=')) { pad++; v <<= 6; continue; }
             if (!c || pad) { free(out); return NULL; }
             v = v << 6 | (uint32_t)(c - B64);
