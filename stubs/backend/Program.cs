@@ -37,10 +37,17 @@ while (true)
         (status, body) = (500, JsonSerializer.Serialize(new { error = ex.Message }));
     }
     var bytes = Encoding.UTF8.GetBytes(body);
-    ctx.Response.StatusCode = status;
-    ctx.Response.ContentType = body.StartsWith('{') ? "application/json" : "text/plain; charset=utf-8";
-    ctx.Response.OutputStream.Write(bytes);
-    ctx.Response.Close();
+    try
+    {
+        ctx.Response.StatusCode = status;
+        ctx.Response.ContentType = body.StartsWith('{') ? "application/json" : "text/plain; charset=utf-8";
+        ctx.Response.OutputStream.Write(bytes);
+        ctx.Response.Close();
+    }
+    catch (HttpListenerException)
+    {
+        // the client hung up before the answer
+    }
 }
 
 (int, string) Handle(HttpListenerRequest req)

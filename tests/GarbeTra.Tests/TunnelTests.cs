@@ -42,6 +42,21 @@ public class TunnelTests
     }
 
     [Fact]
+    public async Task AStopWhileTheConfigurationIsFetchedEndsTheStart()
+    {
+        using var tunnel = new LocalTunnelService();
+        Backend.Write([Backend.Account(Key)]);
+        await Backend.ActivateAsync(Key);
+
+        var start = tunnel.StartAsync();
+        await tunnel.StopAsync();
+        await start;
+
+        Assert.Equal(new TunnelStatus(TunnelState.Stopped, null, null, 0), tunnel.GetStatus());
+        Assert.False(EngineRuns());
+    }
+
+    [Fact]
     public async Task AnEngineThatEndsOnItsOwnIsAnError()
     {
         using var tunnel = new LocalTunnelService();

@@ -57,6 +57,12 @@ public sealed class LocalTunnelService : IDisposable
             engine.Exited += (_, _) => OnEngineExited(engine);
             lock (_gate)
             {
+                // A stop while the configuration was fetched ends this start.
+                if (_status.State != TunnelState.Starting)
+                {
+                    engine.Dispose();
+                    return;
+                }
                 _engine = engine;
                 engine.Start();
                 _status = new TunnelStatus(TunnelState.Running, null, null, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
@@ -66,6 +72,7 @@ public sealed class LocalTunnelService : IDisposable
         {
             lock (_gate)
             {
+                if (_status.State != TunnelState.Starting) return;
                 _engine = null;
                 _status = new TunnelStatus(TunnelState.Error, null, LocalizationHelper.GetErrorMessage(ex), 0);
             }
