@@ -126,7 +126,10 @@ public sealed class LocalTunnelService : IDisposable
 
     private void SetProgress(string progress)
     {
-        lock (_gate) _status = _status with { Progress = progress };
+        lock (_gate)
+        {
+            if (_status.State == TunnelState.Starting) _status = _status with { Progress = progress };
+        }
     }
 
     private void OnEngineExited(Process engine)
