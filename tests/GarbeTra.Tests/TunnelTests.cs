@@ -42,7 +42,7 @@ public class TunnelTests
     }
 
     [Fact]
-    public async Task AStopWhileTheConfigurationIsFetchedEndsTheStart()
+    public async Task AStopOrAnExitWhileTheConfigurationIsFetchedEndsTheStart()
     {
         using var tunnel = new LocalTunnelService();
         Backend.Write([Backend.Account(Key)]);
@@ -53,6 +53,12 @@ public class TunnelTests
         await start;
 
         Assert.Equal(new TunnelStatus(TunnelState.Stopped, null, null, 0), tunnel.GetStatus());
+        Assert.False(EngineRuns());
+
+        start = tunnel.StartAsync();
+        tunnel.Dispose();
+        await start;
+
         Assert.False(EngineRuns());
     }
 

@@ -118,6 +118,8 @@ public sealed class LocalTunnelService : IDisposable
         {
             engine = _engine;
             _engine = null;
+            // Like a stop, this ends a start that is still fetching the configuration.
+            _status = new TunnelStatus(TunnelState.Stopped, null, null, 0);
         }
 
         try { engine?.Kill(entireProcessTree: true); } catch { }
