@@ -36,8 +36,7 @@ public sealed class KeyApiClient : BaseApiClient
         {
             var detail = (body ?? "").Trim();
             if (detail.Length > 512) detail = detail[..512] + "…";
-            var code = "activation_failed";
-            throw new GartatraApiException(code, $"Activation error (HTTP {(int)status}){(detail.Length > 0 ? ": " + detail : "")}");
+            throw new GartatraApiException("activation_failed", $"Activation error (HTTP {(int)status}){(detail.Length > 0 ? ": " + detail : "")}");
         }
     }
 
@@ -57,19 +56,19 @@ public sealed class KeyApiClient : BaseApiClient
         try
         {
             var root = doc.RootElement;
-            var userId = root.TryGetProperty("id", out var v1) ? v1.GetString() : null;
+            var userId = root.TryGetProperty("id", out var idEl) ? idEl.GetString() : null;
             if (string.IsNullOrWhiteSpace(userId))
                 throw new GartatraApiException("invalid_response", "No user id");
 
             if (!root.TryGetProperty("key", out var keyObj))
                 throw new GartatraApiException("invalid_response", "No key field");
 
-            var keyId = keyObj.TryGetProperty("id", out var v2) ? v2.GetString() : null;
+            var keyId = keyObj.TryGetProperty("id", out var keyIdEl) ? keyIdEl.GetString() : null;
             if (string.IsNullOrWhiteSpace(keyId))
                 throw new GartatraApiException("invalid_response", "No key id");
 
-            var keyName = keyObj.TryGetProperty("name", out var v3) ? v3.GetString() ?? "" : "";
-            var status2 = ParseStatus(keyObj.TryGetProperty("status", out var v4) ? v4.GetString() : null);
+            var keyName = keyObj.TryGetProperty("name", out var nameEl) ? nameEl.GetString() ?? "" : "";
+            var keyStatus = ParseStatus(keyObj.TryGetProperty("status", out var statusEl) ? statusEl.GetString() : null);
 
             var providerName = "";
             string? providerTelegram = null;
@@ -82,10 +81,10 @@ public sealed class KeyApiClient : BaseApiClient
                     providerAccess = aa.GetBoolean();
             }
 
-            if (status2 == KeyStatus.Deleted)
+            if (keyStatus == KeyStatus.Deleted)
                 throw new GartatraApiException("key_deleted", "Key was deleted");
 
-            return new KeyInfo(userId, keyId, keyName, status2, providerName, providerTelegram, providerAccess);
+            return new KeyInfo(userId, keyId, keyName, keyStatus, providerName, providerTelegram, providerAccess);
         }
         finally
         {
@@ -104,10 +103,10 @@ public sealed class KeyApiClient : BaseApiClient
             throw new GartatraApiException("profile_link_failed", "profile-link failed");
 
         using var doc = ParseJsonOrThrow(body, "profile_link_failed", "Invalid profile-link response body");
-        if (!doc.RootElement.TryGetProperty("authLink", out var a1))
+        if (!doc.RootElement.TryGetProperty("authLink", out var authLinkEl))
             throw new GartatraApiException("profile_link_failed", "Missing authLink");
 
-        var link = a1.GetString()?.Trim();
+        var link = authLinkEl.GetString()?.Trim();
         if (string.IsNullOrWhiteSpace(link))
             throw new GartatraApiException("profile_link_failed", "Missing authLink");
         return link;
