@@ -73,7 +73,7 @@ public sealed class TokenStore
     {
         // Prefer native crypto.dll DPAPI if available.
         var native = TryDpapiProtectBase64Native(plaintext);
-        if (!string.IsNullOrWhiteSpace(native)) return native!;
+        if (!string.IsNullOrWhiteSpace(native)) return native;
 
         // Fallback: DPAPI via .NET (LocalMachine scope).
         var bytes = Encoding.UTF8.GetBytes(plaintext);

@@ -49,8 +49,8 @@ public partial class ConnectionView : UserControl
         var headline = status.State switch
         {
             TunnelState.Running => LocalizationHelper.GetString("status_connected"),
-            TunnelState.Starting => !string.IsNullOrWhiteSpace(status.Progress) ? status.Progress! : LocalizationHelper.GetString("status_connecting"),
-            TunnelState.Stopping => !string.IsNullOrWhiteSpace(status.Progress) ? status.Progress! : LocalizationHelper.GetString("status_disconnecting"),
+            TunnelState.Starting => !string.IsNullOrWhiteSpace(status.Progress) ? status.Progress : LocalizationHelper.GetString("status_connecting"),
+            TunnelState.Stopping => !string.IsNullOrWhiteSpace(status.Progress) ? status.Progress : LocalizationHelper.GetString("status_disconnecting"),
             TunnelState.Error => LocalizationHelper.GetString("status_error"),
             _ => LocalizationHelper.GetString("status_disconnected")
         };

@@ -55,8 +55,8 @@ public partial class ProfileView : UserControl
         {
             StatusText.Text = "";
 
-            Core.Keys.KeyInfo info;
-            try { info = await App.Services.ProfileInfoService.GetOrFetchAsync().ConfigureAwait(true); } catch { info = null!; }
+            Core.Keys.KeyInfo? info;
+            try { info = await App.Services.ProfileInfoService.GetOrFetchAsync().ConfigureAwait(true); } catch { info = null; }
 
             // Если ключа нет или info неизвестен — показываем пустое состояние и выходим.
             if (info == null)

@@ -64,15 +64,15 @@ public partial class App : System.Windows.Application
             var ico2 = Path.Combine(baseDir, "Assets", "GarbeTra.ico");
 
             if (File.Exists(ico1))
-                _tray!.Icon = new System.Drawing.Icon(ico1);
+                _tray.Icon = new System.Drawing.Icon(ico1);
             else if (File.Exists(ico2))
-                _tray!.Icon = new System.Drawing.Icon(ico2);
+                _tray.Icon = new System.Drawing.Icon(ico2);
             else
             {
                 // Fallback: use the running exe icon
                 var exePath = System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName;
                 if (!string.IsNullOrWhiteSpace(exePath))
-                    _tray!.Icon = System.Drawing.Icon.ExtractAssociatedIcon(exePath);
+                    _tray.Icon = System.Drawing.Icon.ExtractAssociatedIcon(exePath);
             }
         }
         catch

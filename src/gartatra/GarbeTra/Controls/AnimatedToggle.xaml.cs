@@ -81,12 +81,10 @@ public partial class AnimatedToggle : UserControl
         var card = (Brush?)TryFindResource("GartatraCardBackgroundBrush") ?? Brushes.White;
         var border = (Brush?)TryFindResource("GartatraCardBorderBrush") ?? Brushes.Gray;
 
-        SolidColorBrush white = Brushes.White;
-
         if (!IsOn) Container.Background = card;
         else if (!IsConnected && IsPending) Container.Background = card;
         else if (IsConnected) Container.Background = primary;
-        else Container.Background = white;
+        else Container.Background = Brushes.White;
 
         if (IsOn && !IsConnected)
         {
