@@ -59,14 +59,14 @@ public partial class App : System.Windows.Application
         {
             var baseDir = AppContext.BaseDirectory;
             // Publish layout: icon next to exe
-            var ico1 = Path.Combine(baseDir, "GarbeTra.ico");
+            var rootIcon = Path.Combine(baseDir, "GarbeTra.ico");
             // Dev layout: icon under Assets
-            var ico2 = Path.Combine(baseDir, "Assets", "GarbeTra.ico");
+            var assetsIcon = Path.Combine(baseDir, "Assets", "GarbeTra.ico");
 
-            if (File.Exists(ico1))
-                _tray.Icon = new System.Drawing.Icon(ico1);
-            else if (File.Exists(ico2))
-                _tray.Icon = new System.Drawing.Icon(ico2);
+            if (File.Exists(rootIcon))
+                _tray.Icon = new System.Drawing.Icon(rootIcon);
+            else if (File.Exists(assetsIcon))
+                _tray.Icon = new System.Drawing.Icon(assetsIcon);
             else
             {
                 // Fallback: use the running exe icon

@@ -67,11 +67,11 @@ internal sealed class ProfileInfoService
 
             _tokenCacheKey = encToken;
             _inflight = FetchAndCacheAsync(encToken);
-            _inflight.ContinueWith(_ =>
+            _inflight.ContinueWith(fetch =>
             {
                 lock (_gate)
                 {
-                    if (ReferenceEquals(_inflight, _))
+                    if (ReferenceEquals(_inflight, fetch))
                         _inflight = null;
                 }
             }, TaskScheduler.Default);
